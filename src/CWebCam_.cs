@@ -1,8 +1,6 @@
 using MeldeRel.Define;
 using DirectShowLib;
 using MediaFoundation;
-using MediaFoundation.Alt;
-using MediaFoundation.EVR;
 using MediaFoundation.Misc;
 using System;
 using System.Collections.Generic;

@@ -10,7 +10,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Controls;
 using System.Threading;
 using System.Threading.Tasks;
-using DirectShowLib.DMO;
 
 
 

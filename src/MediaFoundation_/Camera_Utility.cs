@@ -154,6 +154,28 @@ namespace MeldeRel
             Photo = 0,
             Record
         }
+        /// <summary>
+        /// What a camera is opened with. Width and Height are the photo or record size, the
+        /// preview sizes feed the barcode preview. With IsEnableBarcode the frames go to
+        /// PreviewGrabberCB; otherwise the camera draws into the window handle Preview, and
+        /// PreviewMF, when set, receives the Media Foundation preview samples.
+        /// </summary>
+        public class SwitchData
+        {
+            public string CameraName { get; set; }
+            public SwitchModes SwitchMode { get; set; }
+            public int Width { get; set; }
+            public int Height { get; set; }
+            public int Width_Preview { get; set; }
+            public int Height_Preview { get; set; }
+            public System.Windows.Forms.ScreenOrientation RotateAngle { get; set; }
+            public bool IsMirror { get; set; }
+            public bool IsEnableBarcode { get; set; }
+            public bool IsPreviewSyncPhoto { get; set; }
+            public IntPtr Preview { get; set; }
+            public DirectShowLib.ISampleGrabberCB PreviewGrabberCB { get; set; }
+            public object PreviewMF { get; set; }
+        }
     }
 
     namespace UIData
@@ -894,6 +916,58 @@ namespace DirectShowLib.Utils
         int SetStateBits([In] int grfStateBits, [In] int grfMask);
         [PreserveSig]
         int Stat(out System.Runtime.InteropServices.ComTypes.STATSTG pStatStg, [In] int grfStatFlag);
+    }
+    /// <summary>
+    /// Keep the methods in this order; GetClassID is the slot of IPersist.
+    /// </summary>
+    [ComImport]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    [Guid("00000109-0000-0000-C000-000000000046")]
+    internal interface IPersistStream
+    {
+        [PreserveSig]
+        int GetClassID(out Guid pClassID);
+        [PreserveSig]
+        int IsDirty();
+        [PreserveSig]
+        int Load([In] System.Runtime.InteropServices.ComTypes.IStream pStm);
+        [PreserveSig]
+        int Save([In] System.Runtime.InteropServices.ComTypes.IStream pStm, [In][MarshalAs(UnmanagedType.Bool)] bool fClearDirty);
+        [PreserveSig]
+        int GetSizeMax(out long pcbSize);
+    }
+    internal static class FilterGraphTools
+    {
+        [DllImport("ole32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+        private static extern int StgCreateDocfile(string pwcsName, STGM grfMode, int reserved, out IStorage ppstgOpen);
+
+        /// <summary>
+        /// Writes the graph into a structured storage file, as a stream named ActiveMovieGraph,
+        /// that graph editors open. An existing file is replaced; a failure throws.
+        /// </summary>
+        public static void SaveGraphFile(IGraphBuilder graphBuilder, string fileName)
+        {
+            IStorage storage = null;
+            System.Runtime.InteropServices.ComTypes.IStream stream = null;
+            try
+            {
+                DsError.ThrowExceptionForHR(StgCreateDocfile(fileName, STGM.Create | STGM.Transacted | STGM.ReadWrite | STGM.ShareExclusive, 0, out storage));
+                DsError.ThrowExceptionForHR(storage.CreateStream("ActiveMovieGraph", STGM.Write | STGM.Create | STGM.ShareExclusive, 0, 0, out stream));
+                DsError.ThrowExceptionForHR(((IPersistStream)graphBuilder).Save(stream, true));
+                DsError.ThrowExceptionForHR(storage.Commit(STGC.Default));
+            }
+            finally
+            {
+                if (stream != null)
+                {
+                    Marshal.ReleaseComObject(stream);
+                }
+                if (storage != null)
+                {
+                    Marshal.ReleaseComObject(storage);
+                }
+            }
+        }
     }
     [Flags]
     internal enum STGC
