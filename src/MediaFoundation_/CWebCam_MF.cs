@@ -746,6 +746,7 @@ namespace MeldeRel.MediaFoundation_
 				Trace.WriteLine(string.Format("StartPreview  {0}", hr));
 				goto done; 
 			};
+			IsPreviewing = true;
 
 			done:
 

@@ -16,7 +16,9 @@ namespace DirectShowLib
     /// Base of every stand-in object that MeldeRel may hand to Marshal.ReleaseComObject. The
     /// runtime treats a class derived from a ComImport class as a COM object, so the release
     /// succeeds; each derived class calls Register from its static constructor, which gives the
-    /// runtime a plain object as the unmanaged part instead of creating one by CLSID.
+    /// runtime a plain object as the unmanaged part instead of creating one by CLSID. Under Mono
+    /// such objects are reached through a proxy: other objects use their properties and methods,
+    /// never their fields, nor the methods of System.Object.
     /// </summary>
     [ComImport, Guid("5b3c1f0e-7d2a-4c86-9b41-2f6e8a0d7c13")]
     public class ComStandIn
@@ -365,7 +367,7 @@ namespace DirectShowLib
     {
         static DeviceFilter() { ComStandIns.Register(); }
 
-        internal readonly List<StandInPin> Pins = new List<StandInPin>();
+        internal List<StandInPin> Pins { get; } = new List<StandInPin>();
         private readonly VideoProcAmp m_ProcAmp = new VideoProcAmp();
 
         internal DeviceFilter(string name, bool audio)
@@ -573,7 +575,7 @@ namespace DirectShowLib
     {
         static FilterGraph() { ComStandIns.Register(); }
 
-        internal readonly List<IBaseFilter> Filters = new List<IBaseFilter>();
+        internal List<IBaseFilter> Filters { get; } = new List<IBaseFilter>();
 
         internal bool IsRunning { get; private set; }
         internal IntPtr Owner { get; private set; }
@@ -647,8 +649,7 @@ namespace DirectShowLib
         }
 
         /// <summary>
-        /// E_FAIL for a source outside the graph or a device without such a pin. Objects are
-        /// compared by reference only: stand-in objects answer no calls of System.Object.
+        /// E_FAIL for a source outside the graph or a device without such a pin.
         /// </summary>
         public int RenderStream(Guid? PinCategory, Guid? MediaType, object pSource, IBaseFilter pfCompressor, IBaseFilter pfRenderer)
         {

@@ -394,7 +394,7 @@ namespace MediaFoundation
             var copy = new MFAttributes();
             foreach (var item in m_Items)
             {
-                copy.m_Items[item.Key] = item.Value;
+                copy.SetItem(item.Key, new PropVariant(item.Value));
             }
             return copy;
         }
@@ -603,7 +603,7 @@ namespace MediaFoundation
     {
         static CaptureSink() { ComStandIns.Register(); }
 
-        internal readonly List<IMFMediaType> Streams = new List<IMFMediaType>();
+        internal List<IMFMediaType> Streams { get; } = new List<IMFMediaType>();
         internal string FileName { get; private set; }
         internal IntPtr RenderHandle { get; private set; }
         internal int Rotation { get; private set; }
