@@ -1,5 +1,8 @@
 using System.Windows;
 
+// The default styles of ImagesButton and ImagesRadioButton are in Themes/Generic.xaml.
+[assembly: ThemeInfo(ResourceDictionaryLocation.None, ResourceDictionaryLocation.SourceAssembly)]
+
 namespace MeldeRel
 {
     /// <summary>

@@ -77,6 +77,7 @@ namespace MeldeRel
             System.Diagnostics.Trace.WriteLine(reader.Options.ToString());
             System.Diagnostics.Trace.WriteLine($"AllowedEANExtensions:{reader.Options.AllowedEANExtensions}");
             m_SampleType = sampletype;
+            m_IsWriteableBitmap = writeablebmp;
             if (m_Bmp != null)
             {
                 if (m_Bmp.PixelWidth != width ||
