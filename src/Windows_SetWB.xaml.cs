@@ -1,3 +1,4 @@
+using MeldeRel.Define;
 using MeldeRel.UIData;
 using System.Windows;
 
@@ -19,16 +20,24 @@ namespace MeldeRel
         }
 
         /// <summary>
-        /// Clicking the image radio button closes this window.
+        /// Clicking the image radio button keeps its white balance in the settings and closes this
+        /// window.
         /// </summary>
         private void ImagesRadioButton_Click(object sender, RoutedEventArgs e)
         {
+            m_MainUI.Setting.WhiteBalance = (WhiteBalances)((ImagesRadioButton)sender).Tag;
             this.Close();
         }
 
+        /// <summary>
+        /// Checks the button of the white balance in force.
+        /// </summary>
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            
+            foreach (ImagesRadioButton button in panel_whitebalance.Children)
+            {
+                button.IsChecked = m_MainUI.Setting.WhiteBalance.Equals(button.Tag);
+            }
         }
 
         /// <summary>
