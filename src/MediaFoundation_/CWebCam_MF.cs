@@ -110,6 +110,7 @@ namespace MeldeRel.MediaFoundation_
 				{
 					Trace.WriteLine("OnEvent ERROR");
 					m_Error_Guid = guidType;
+					OnErrorInfo?.Invoke(HrStatus.ToString());
 					m_hEvent.Set();
 				}
 				else

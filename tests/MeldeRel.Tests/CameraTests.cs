@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Threading.Tasks;
 using DirectShowLib;
 using MeldeRel.Define;
 using Xunit;
@@ -35,19 +37,24 @@ namespace MeldeRel.Tests
             Assert.Equal(names, webcam.GetAllCamera());
         }
 
+        /// <summary>
+        /// The rear camera in photo mode, as OpenCamera and the photo and white-balance buttons
+        /// drive it.
+        /// </summary>
         [Fact]
-        public void OpensTheRearCameraForBarcodesThroughDirectShow()
+        public async Task OpensTheRearCameraForBarcodesThroughDirectShow()
         {
             var webcam = new CWebCam_();
             var rear = webcam.GetAllCamera().Find(x => x.Contains("8M"));
             var data = new SwitchData { CameraName = rear, SwitchMode = SwitchModes.Photo, Width = 3264, Height = 2448, Width_Preview = 640, Height_Preview = 480, IsEnableBarcode = true, PreviewGrabberCB = new FrameSink() };
 
             Assert.False(webcam.Switch(null, TimeSpan.Zero));
-            Assert.True(webcam.Switch(data, TimeSpan.Zero));
+            Assert.True(await webcam.SwitchAsync(data, TimeSpan.FromMilliseconds(33)));
             Assert.Same(data, webcam.SwitchData);
-            Assert.True(webcam.TakePhoto(System.IO.Path.GetTempFileName()));
-            Assert.True(webcam.SetWhiteBalance(WhiteBalances.DayLight));
-            Assert.True(webcam.Close());
+            Assert.True(await webcam.TakePhotoAsync(Path.Combine(Path.GetTempPath(), "photo.jpg"), TimeSpan.Zero));
+            Assert.False(webcam.IsPhotoing);
+            Assert.True(await webcam.SetWhiteBalanceAsync(WhiteBalances.DayLight));
+            Assert.True(await webcam.CloseAsync());
         }
     }
 }
