@@ -320,7 +320,7 @@ namespace DirectShowLib
         private DsDevice(string name, Guid category)
         {
             Name = name;
-            Mon = new DeviceMoniker(name, category);
+            Mon = new DeviceMoniker(category);
         }
 
         public string Name { get; private set; }
@@ -340,18 +340,16 @@ namespace DirectShowLib
     /// </summary>
     public class DeviceMoniker
     {
-        private readonly string m_Name;
         private readonly Guid m_Category;
 
-        internal DeviceMoniker(string name, Guid category)
+        internal DeviceMoniker(Guid category)
         {
-            m_Name = name;
             m_Category = category;
         }
 
         public void BindToObject(IBindCtx pbc, IMoniker pmkToLeft, ref Guid riidResult, out object ppvResult)
         {
-            ppvResult = new DeviceFilter(m_Name, m_Category == FilterCategory.AudioInputDevice);
+            ppvResult = new DeviceFilter(m_Category == FilterCategory.AudioInputDevice);
         }
     }
 
@@ -370,9 +368,8 @@ namespace DirectShowLib
         internal List<StandInPin> Pins { get; } = new List<StandInPin>();
         private readonly VideoProcAmp m_ProcAmp = new VideoProcAmp();
 
-        internal DeviceFilter(string name, bool audio)
+        internal DeviceFilter(bool audio)
         {
-            Name = name;
             if (audio)
             {
                 Pins.Add(new StandInPin(PinCategory.Capture, DsUtils.CreateMediaType(MediaType.Audio, MediaSubType.PCM, FormatType.WaveEx,
@@ -384,8 +381,6 @@ namespace DirectShowLib
                 Pins.Add(new StandInPin(PinCategory.Still, VideoType(640, 480)));
             }
         }
-
-        internal string Name { get; private set; }
 
         private static AMMediaType VideoType(int width, int height)
         {
@@ -508,8 +503,6 @@ namespace DirectShowLib
         private Guid m_SubType = Guid.Empty;
         private AMMediaType m_Connected;
 
-        internal ISampleGrabberCB Callback { get; private set; }
-
         public int SetOneShot(bool OneShot)
         {
             return 0;
@@ -523,7 +516,6 @@ namespace DirectShowLib
 
         public int SetCallback(ISampleGrabberCB pCallback, int WhichMethodToCallback)
         {
-            Callback = pCallback;
             return 0;
         }
 
@@ -559,27 +551,16 @@ namespace DirectShowLib
     internal class FileWriter : ComStandIn, IBaseFilter, IFileSinkFilter
     {
         static FileWriter() { ComStandIns.Register(); }
-
-        internal FileWriter(string fileName)
-        {
-            FileName = fileName;
-        }
-
-        internal string FileName { get; private set; }
     }
 
     /// <summary>
-    /// The graph keeps its filters, the video window settings and whether it runs.
+    /// The graph keeps its filters; it runs without a video window to draw into.
     /// </summary>
     public class FilterGraph : ComStandIn, IGraphBuilder, IMediaControl, IVideoWindow, IMediaEventEx
     {
         static FilterGraph() { ComStandIns.Register(); }
 
         internal List<IBaseFilter> Filters { get; } = new List<IBaseFilter>();
-
-        internal bool IsRunning { get; private set; }
-        internal IntPtr Owner { get; private set; }
-        internal bool IsVisible { get; private set; }
 
         /// <summary>
         /// A null filter is refused with E_POINTER.
@@ -596,19 +577,16 @@ namespace DirectShowLib
 
         public int Run()
         {
-            IsRunning = true;
             return 0;
         }
 
         public int Stop()
         {
-            IsRunning = false;
             return 0;
         }
 
         public int put_Owner(IntPtr Owner)
         {
-            this.Owner = Owner;
             return 0;
         }
 
@@ -619,7 +597,6 @@ namespace DirectShowLib
 
         public int put_Visible(OABool Visible)
         {
-            IsVisible = Visible == OABool.True;
             return 0;
         }
     }
@@ -642,7 +619,7 @@ namespace DirectShowLib
 
         public int SetOutputFileName(Guid pType, string lpstrFile, out IBaseFilter ppbf, out IFileSinkFilter ppSink)
         {
-            var writer = new FileWriter(lpstrFile);
+            var writer = new FileWriter();
             ppbf = writer;
             ppSink = writer;
             return m_Graph.AddFilter(writer, "File Writer");

@@ -596,8 +596,8 @@ namespace MediaFoundation
     }
 
     /// <summary>
-    /// One class serves the preview, record and photo sinks; it keeps what is set on it. Audio
-    /// streams are refused, as the engine has no audio source.
+    /// One class serves the preview, record and photo sinks; it keeps its streams and output
+    /// file. Audio streams are refused, as the engine has no audio source.
     /// </summary>
     internal class CaptureSink : ComStandIn, IMFCapturePreviewSink, IMFCaptureRecordSink, IMFCapturePhotoSink
     {
@@ -605,9 +605,6 @@ namespace MediaFoundation
 
         internal List<IMFMediaType> Streams { get; } = new List<IMFMediaType>();
         internal string FileName { get; private set; }
-        internal IntPtr RenderHandle { get; private set; }
-        internal int Rotation { get; private set; }
-        internal IMFCaptureEngineOnSampleCallback SampleCallback { get; private set; }
 
         public HResult AddStream(int dwSourceStreamIndex, IMFMediaType pMediaType, IMFAttributes pAttributes, out int pdwSinkStreamIndex)
         {
@@ -633,24 +630,17 @@ namespace MediaFoundation
 
         public HResult SetRenderHandle(IntPtr handle)
         {
-            RenderHandle = handle;
             return HResult.S_OK;
         }
 
         public HResult SetSampleCallback(int dwStreamSinkIndex, IMFCaptureEngineOnSampleCallback pCallback)
         {
-            SampleCallback = pCallback;
             return HResult.S_OK;
         }
 
         public HResult SetRotation(int dwStreamIndex, int dwRotationValue)
         {
-            if (dwRotationValue % 90 != 0)
-            {
-                return HResult.E_INVALIDARG;
-            }
-            Rotation = dwRotationValue;
-            return HResult.S_OK;
+            return dwRotationValue % 90 == 0 ? HResult.S_OK : HResult.E_INVALIDARG;
         }
 
         public HResult SetOutputFileName(string fileName)
@@ -893,7 +883,7 @@ namespace MediaFoundation.Transform
     }
 
     /// <summary>
-    /// Keeps its mirror setting; the output type must keep the input's subtype.
+    /// The output type must keep the input's subtype.
     /// </summary>
     public class VideoProcessorMFT : ComStandIn, IMFVideoProcessorControl, IMFTransform
     {
@@ -901,11 +891,8 @@ namespace MediaFoundation.Transform
 
         private Guid m_InputSubtype = Guid.Empty;
 
-        internal MF_VIDEO_PROCESSOR_MIRROR Mirror { get; private set; }
-
         public HResult SetMirror(MF_VIDEO_PROCESSOR_MIRROR eMirror)
         {
-            Mirror = eMirror;
             return HResult.S_OK;
         }
 
