@@ -405,8 +405,6 @@ namespace DirectShowLib
     internal class VideoProcAmp
     {
         internal const int Min = 2800, Max = 6500, Step = 100, Default = 4600;
-        internal int Value = Default;
-        internal VideoProcAmpFlags Flags = VideoProcAmpFlags.Auto;
 
         internal int GetRange(VideoProcAmpProperty Property, out int pMin, out int pMax, out int pSteppingDelta, out int pDefault, out VideoProcAmpFlags pCapsFlags)
         {
@@ -427,11 +425,6 @@ namespace DirectShowLib
             {
                 return unchecked((int)0x80070057);
             }
-            if (Flags == VideoProcAmpFlags.Manual)
-            {
-                Value = lValue;
-            }
-            this.Flags = Flags;
             return 0;
         }
     }
