@@ -247,7 +247,7 @@ namespace MeldeRel.DShow_
 
                 Trace.WriteLine(string.Format("SetWhiteBalance {0} manual", WhiteValue));
 
-                m_AMVideoProcAmp.Set(VideoProcAmpProperty.WhiteBalance, WhiteValue, VideoProcAmpFlags.Manual);
+                DsError.ThrowExceptionForHR(m_AMVideoProcAmp.Set(VideoProcAmpProperty.WhiteBalance, WhiteValue, VideoProcAmpFlags.Manual));
             }
 
             return bRes;
@@ -349,8 +349,16 @@ namespace MeldeRel.DShow_
                 DsError.ThrowExceptionForHR(this.m_mediaControl.Run());
 
 
-                // Every start writes the built graph to 456.grf in the current directory.
-                FilterGraphTools.SaveGraphFile(m_graphBuilder, "456.grf");
+                // Every start writes the built graph to 456.grf in the current directory. The graph
+                // runs already, so a file that cannot be written is only traced.
+                try
+                {
+                    FilterGraphTools.SaveGraphFile(m_graphBuilder, "456.grf");
+                }
+                catch (Exception ex)
+                {
+                    Trace.WriteLine(ex.Message);
+                }
             }
             catch (Exception ue)
             {
@@ -444,6 +452,24 @@ namespace MeldeRel.DShow_
                     // event interfaces taken from it.
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(this.m_graphBuilder);
                     this.m_graphBuilder = null;
+                }
+
+                if (m_captureGraphBuilder != null)
+                {
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(m_captureGraphBuilder);
+                    m_captureGraphBuilder = null;
+                }
+
+                if (m_SampGrabber != null)
+                {
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(m_SampGrabber);
+                    m_SampGrabber = null;
+                }
+
+                if (m_RotateFilter != null)
+                {
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(m_RotateFilter);
+                    m_RotateFilter = null;
                 }
 
                 if (m_VidControl != null)
@@ -591,7 +617,7 @@ namespace MeldeRel.DShow_
 
             object comObj = Activator.CreateInstance(type);
 
-            return (IBaseFilter)Activator.CreateInstance(type);
+            return (IBaseFilter)comObj;
         }
 
         private void SetRotateFilter(IBaseFilter filter)
@@ -992,6 +1018,8 @@ namespace MeldeRel.DShow_
                 {
                     Trace.WriteLine(string.Format("majorType={0} subType={1} formatType={2}", media.majorType, media.subType, media.formatType));
                 }
+                DsUtils.FreeAMMediaType(media);
+                Marshal.FreeCoTaskMem(myPTR);
             }
         }
 

@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading.Tasks;
 using DirectShowLib;
 using MeldeRel.Define;
+using MeldeRel.DShow_;
 using Xunit;
 
 namespace MeldeRel.Tests
@@ -55,6 +56,20 @@ namespace MeldeRel.Tests
             Assert.False(webcam.IsPhotoing);
             Assert.True(await webcam.SetWhiteBalanceAsync(WhiteBalances.DayLight));
             Assert.True(await webcam.CloseAsync());
+        }
+
+        /// <summary>
+        /// The graph file is only a record of the graph: a graph that runs counts as started even
+        /// where that file cannot be written (here, without Windows' storage API).
+        /// </summary>
+        [Fact]
+        public void TheDirectShowRecordGraphStartsWithoutItsGraphFile()
+        {
+            var dshow = new CWebCam_DShow();
+            var data = new SwitchData { CameraName = dshow.GetAllCamera().Find(x => x.Contains("8M")), SwitchMode = SwitchModes.Record, Width = 1280, Height = 720 };
+
+            Assert.True(dshow.Switch(data));
+            dshow.Close();
         }
     }
 }
