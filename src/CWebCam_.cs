@@ -62,8 +62,14 @@ namespace MeldeRel
             return Task.Run(async () =>
             {
                 await m_Lock.WaitAsync();
-                ret = Switch(data, delay);
-                m_Lock.Release();
+                try
+                {
+                    ret = Switch(data, delay);
+                }
+                finally
+                {
+                    m_Lock.Release();
+                }
                 return ret;
 
             });
@@ -127,12 +133,18 @@ namespace MeldeRel
            {
                bool ret = false;
                await m_Lock.WaitAsync();
-               ret = TakePhoto(filename);
-               if (delay.Ticks > 0)
+               try
                {
-                   await Task.Delay(delay);
+                   ret = TakePhoto(filename);
+                   if (delay.Ticks > 0)
+                   {
+                       await Task.Delay(delay);
+                   }
                }
-               m_Lock.Release();
+               finally
+               {
+                   m_Lock.Release();
+               }
                return ret;
            });
         }
@@ -144,7 +156,7 @@ namespace MeldeRel
         {
             var ret = true;
 
-            if (SwitchData.IsEnableBarcode)
+            if (SwitchData.SwitchMode == SwitchModes.Photo && SwitchData.IsEnableBarcode)
             {
                 m_WebCam_DShow.Snapshot(filename);
             }
@@ -160,8 +172,14 @@ namespace MeldeRel
             {
                 var ret = true;
                 await m_Lock.WaitAsync();
-                Close();
-                m_Lock.Release();
+                try
+                {
+                    Close();
+                }
+                finally
+                {
+                    m_Lock.Release();
+                }
                 return ret;
             });
         }
@@ -195,10 +213,14 @@ namespace MeldeRel
             {
 
                 await m_Lock.WaitAsync();
-
-                var ret = StartRecord(filename);
-                m_Lock.Release();
-                return ret;
+                try
+                {
+                    return StartRecord(filename);
+                }
+                finally
+                {
+                    m_Lock.Release();
+                }
             });
         }
 
@@ -217,9 +239,14 @@ namespace MeldeRel
                 bool ret = false;
 
                 await m_Lock.WaitAsync();
-
-                ret = StopRecord();
-                m_Lock.Release();
+                try
+                {
+                    ret = StopRecord();
+                }
+                finally
+                {
+                    m_Lock.Release();
+                }
                 return ret;
             });
         }
@@ -242,9 +269,14 @@ namespace MeldeRel
             return Task.Run(async () =>
             {
                 await m_Lock.WaitAsync();
-                var ret = SetWhiteBalance(data);
-                m_Lock.Release();
-                return ret;
+                try
+                {
+                    return SetWhiteBalance(data);
+                }
+                finally
+                {
+                    m_Lock.Release();
+                }
             });
         }
         /// <summary>
@@ -252,7 +284,7 @@ namespace MeldeRel
         /// </summary>
         public bool SetWhiteBalance(WhiteBalances data)
         {
-            if (SwitchData.IsEnableBarcode)
+            if (SwitchData.SwitchMode == SwitchModes.Photo && SwitchData.IsEnableBarcode)
             {
                 m_WebCam_DShow.SetWhiteBalance(data);
             }

@@ -310,6 +310,11 @@ namespace MeldeRel.MediaFoundation_
 				GetMediaType(pSource, SwitchData.Width, SwitchData.Height, (int)MF_CAPTURE_ENGINE_PREFERRED_SOURCE_STREAMs.FOR_PHOTO, out List<mediatypedata> medias);
 
 				var data = medias.Where(x => x.subtype == MFMediaType.NV12 && x.width == SwitchData.Width && x.height == SwitchData.Height).FirstOrDefault();
+				if (data == null)
+				{
+					hr = HResult.MF_E_INVALIDMEDIATYPE;
+					goto done;
+				}
 				hr = pSource.GetAvailableDeviceMediaType((int)MF_CAPTURE_ENGINE_PREFERRED_SOURCE_STREAMs.FOR_PHOTO, data.index, out pMediaType);
 
 				hr = pSource.SetCurrentDeviceMediaType((int)MF_CAPTURE_ENGINE_PREFERRED_SOURCE_STREAMs.FOR_PHOTO, pMediaType);
@@ -473,13 +478,13 @@ namespace MeldeRel.MediaFoundation_
 			// existing engine, or returns MF_E_NOT_INITIALIZED when there is none.
 			var va = m_WebCams.Where(x => x.Name == SwitchData.CameraName).FirstOrDefault();
 			if (va != null) InitializeCaptureManager(va.Activator);
-            StartPreview();
+            var hr = StartPreview();
 
 			Trace.WriteLine(string.Format("error:{0}", m_Error_Guid));
 
-			// Success means only that no ERROR event has been recorded since the last
-			// initialization. The HResult of StartPreview is not consulted.
-			return m_Error_Guid == Guid.Empty;
+			// Success means that the preview started and that no ERROR event has been recorded
+			// since the last initialization.
+			return Succeeded(hr) && m_Error_Guid == Guid.Empty;
 		}
 
 
@@ -556,6 +561,8 @@ namespace MeldeRel.MediaFoundation_
 				}
 
 				m_Preview = pSink as IMFCapturePreviewSink;
+				// m_Preview keeps this reference until DestroyCaptureEngine releases it.
+				pSink = null;
 
 				hr = m_Preview.SetRenderHandle(SwitchData.Preview);
 				if (Failed(hr))
@@ -584,15 +591,24 @@ namespace MeldeRel.MediaFoundation_
 						else
 						{
 							// Without photo sync, preview in photo mode runs at 640x480 NV12.
-							// Among the matching types, the highest frame rate is taken. A
-							// matching type must exist, because First() throws on an empty
-							// sequence.
+							// Among the matching types, the highest frame rate is taken. Without
+							// a matching type the preview fails with MF_E_INVALIDMEDIATYPE.
 							datastream = medias.Where(x => x.subtype == MFMediaType.NV12 && x.width == 640 && x.height == 480).OrderByDescending(x => x.fps);
+						}
+						if (datastream.Any() == false)
+						{
+							hr = HResult.MF_E_INVALIDMEDIATYPE;
+							goto done;
 						}
 						hr = pSource.GetAvailableDeviceMediaType((int)MF_CAPTURE_ENGINE_PREFERRED_SOURCE_STREAMs.For_VIDEO_PREVIEW, (datastream.First().index), out pMediaType);
 						break;
 					case SwitchModes.Record:
 						var data5 = medias.Where(x => x.subtype == MFMediaType.NV12 && x.width == SwitchData.Width && x.height == SwitchData.Height).OrderByDescending(x => x.fps);
+						if (data5.Any() == false)
+						{
+							hr = HResult.MF_E_INVALIDMEDIATYPE;
+							goto done;
+						}
 						hr = pSource.GetAvailableDeviceMediaType((int)MF_CAPTURE_ENGINE_PREFERRED_SOURCE_STREAMs.For_VIDEO_PREVIEW, data5.First().index, out pMediaType);
 						break;
 				}
@@ -670,7 +686,8 @@ namespace MeldeRel.MediaFoundation_
 				int input_width = 0;
 				int input_height = 0;
 				MFExtern.MFGetAttributeSize(pMediaType, MFAttributesClsid.MF_MT_FRAME_SIZE, out input_width, out input_height);
-				if (SwitchData.RotateAngle == ScreenOrientation.Angle90 || SwitchData.RotateAngle == ScreenOrientation.Angle270)
+				// The mirror branch above has swapped the size already.
+				if (!SwitchData.IsMirror && (SwitchData.RotateAngle == ScreenOrientation.Angle90 || SwitchData.RotateAngle == ScreenOrientation.Angle270))
 				{
 					Trace.WriteLine(string.Format("preview w:{0}  h:{1} m_RotateAngle:{2}", input_width, input_height, SwitchData.RotateAngle));
 					MFExtern.MFSetAttributeSize(pMediaType, MFAttributesClsid.MF_MT_FRAME_SIZE, input_height, input_width);
@@ -756,9 +773,13 @@ namespace MeldeRel.MediaFoundation_
 			SafeRelease(pMediaType2);
 			SafeRelease(pSource);
 
-			// Wait for the preview event.
-			WaitForResult();
-			WaitForResult(TimeSpan.FromMilliseconds(200));
+			// Wait for the preview event, which the engine sends only once it has been asked to
+			// start the preview.
+			if (Succeeded(hr))
+			{
+				WaitForResult();
+				WaitForResult(TimeSpan.FromMilliseconds(200));
+			}
 
 			return hr;
 		}

@@ -731,15 +731,10 @@ namespace MeldeRel
             {
                 SerialPort com = (SerialPort)sender;
                 string value = com.ReadExisting();
-                // Only the first CRLF in a chunk ends a sentence here. Whatever follows it becomes
-                // the start of the next buffered sentence.
-                int index = value.IndexOf("\r\n");
-                if (index < 0)
-                {
-                    m_Recv.Append(value);
-                    return;
-                }
-                else
+                // Each CRLF in a chunk ends a sentence. Whatever follows the last one becomes the
+                // start of the next buffered sentence.
+                int index;
+                while ((index = value.IndexOf("\r\n")) >= 0)
                 {
                     string value2 = value.Substring(0, index);
                     m_Recv.Append(value2);
@@ -814,8 +809,8 @@ namespace MeldeRel
                     // The +2 skips the CRLF itself.
                     value = value.Remove(0, index + 2);
                     m_Recv.Clear();
-                    m_Recv.Append(value);
                 }
+                m_Recv.Append(value);
             }
 
             /// <summary>
@@ -882,6 +877,7 @@ namespace DirectShowLib.Utils
     /// Keep the methods in this order. COM calls go by vtable slot, and the slots follow
     /// declaration order after IUnknown.
     /// </summary>
+    [ComImport]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     [Guid("0000000b-0000-0000-C000-000000000046")]
     internal interface IStorage
@@ -1021,18 +1017,26 @@ namespace MediaFoundation
     /// <summary>
     /// Slot order follows declaration order, so keep the methods in this sequence.
     /// </summary>
+    [ComImport]
     [Guid("eb533d5d-2db6-40f8-97a9-494692014f07")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     [SuppressUnmanagedCodeSecurity]
     public interface IMFDXGIDeviceManager
     { 
+        [PreserveSig]
         HResult CloseDeviceHandle(IntPtr hDevice);
-        HResult GetVideoService(IntPtr hDevice, Guid id, out object ppService);
-        HResult LockDevice(IntPtr hDevice, Guid id, out object ppUnkDevice, bool fBlock);
+        [PreserveSig]
+        HResult GetVideoService(IntPtr hDevice, [In, MarshalAs(UnmanagedType.LPStruct)] Guid id, [MarshalAs(UnmanagedType.IUnknown)] out object ppService);
+        [PreserveSig]
+        HResult LockDevice(IntPtr hDevice, [In, MarshalAs(UnmanagedType.LPStruct)] Guid id, [MarshalAs(UnmanagedType.IUnknown)] out object ppUnkDevice, [MarshalAs(UnmanagedType.Bool)] bool fBlock);
+        [PreserveSig]
         HResult OpenDeviceHandle(out IntPtr phDevice);
+        [PreserveSig]
         HResult ResetDevice([In] IntPtr pUnkDevice, [In] int resetToken);
+        [PreserveSig]
         HResult TestDevice(IntPtr hDevice);
-        HResult UnlockDevice(IntPtr hDevice, bool fSaveState);
+        [PreserveSig]
+        HResult UnlockDevice(IntPtr hDevice, [MarshalAs(UnmanagedType.Bool)] bool fSaveState);
     } 
 }
 

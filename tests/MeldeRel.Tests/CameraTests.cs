@@ -59,6 +59,21 @@ namespace MeldeRel.Tests
         }
 
         /// <summary>
+        /// A call that throws, here a photo before any camera was opened, must not keep the
+        /// camera's lock from the calls after it.
+        /// </summary>
+        [Fact]
+        public async Task ACallThatThrowsLeavesTheCameraFreeForTheNext()
+        {
+            var webcam = new CWebCam_();
+
+            await Assert.ThrowsAsync<NullReferenceException>(() => webcam.TakePhotoAsync(Path.Combine(Path.GetTempPath(), "photo.jpg"), TimeSpan.Zero));
+            var close = webcam.CloseAsync();
+
+            Assert.Same(close, await Task.WhenAny(close, Task.Delay(5000)));
+        }
+
+        /// <summary>
         /// The graph file is only a record of the graph: a graph that runs counts as started even
         /// where that file cannot be written (here, without Windows' storage API).
         /// </summary>
