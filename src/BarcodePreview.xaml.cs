@@ -229,6 +229,10 @@ namespace MeldeRel
                     {
                         Monitor.Exit(m_BarcodeBufLock);
                     }
+                    // Read here, on the only thread that changes m_CheckBarcodes. With no count
+                    // above 2, FirstOrDefault returns a default pair with a null Key, so no result
+                    // matches and nothing is reported.
+                    var maxBarcode = m_CheckBarcodes.Where(x => x.Value > 2).OrderByDescending(x => x.Value).FirstOrDefault().Key;
                     // The canvas is cleared on every decoded frame, so an outline is shown only
                     // while the current frame reports the steady code.
                     this.Dispatcher.BeginInvoke(new Action(() =>
@@ -242,9 +246,6 @@ namespace MeldeRel
 
                         if (drawinfo != null)
                         {
-                            // With no count above 2, FirstOrDefault returns a default pair with a
-                            // null Key, so no result matches and nothing is reported.
-                            var maxBarcode = m_CheckBarcodes.Where(x => x.Value > 2).OrderByDescending(x => x.Value).FirstOrDefault().Key;
                             foreach (var r in drawinfo)
                             {
                                 if (maxBarcode == r.Text)
@@ -327,6 +328,9 @@ namespace MeldeRel
                 }
 
                 Marshal.Copy(pBuffer, m_PreviewBuf, 0, BufferLen);
+                // The UI thread draws this frame later, by when the next one has overwritten
+                // m_PreviewBuf, so it gets a copy of its own.
+                var frame = (byte[])m_PreviewBuf.Clone();
 
                 switch (m_SampleType)
                 {
@@ -369,7 +373,7 @@ namespace MeldeRel
                     {
                         // Copying BufferLen bytes straight into the back buffer assumes the frame
                         // matches the bitmap's size and Bgr24 layout.
-                        Marshal.Copy(m_PreviewBuf, 0, m_Bmp.BackBuffer, BufferLen);
+                        Marshal.Copy(frame, 0, m_Bmp.BackBuffer, BufferLen);
                         m_Bmp.AddDirtyRect(new System.Windows.Int32Rect(0, 0, m_Bmp.PixelWidth, m_Bmp.PixelHeight));
                         m_Bmp.Unlock();
                         img.InvalidateVisual();
@@ -383,7 +387,7 @@ namespace MeldeRel
                     try
                     {
                         // Stride is 3 bytes per pixel, so a 640-wide frame gives 1920.
-                        img.Source = BitmapSource.Create(m_Bmp.PixelWidth, m_Bmp.PixelHeight, 96, 96, System.Windows.Media.PixelFormats.Bgr24, null, m_PreviewBuf, m_Bmp.PixelWidth * 3);
+                        img.Source = BitmapSource.Create(m_Bmp.PixelWidth, m_Bmp.PixelHeight, 96, 96, System.Windows.Media.PixelFormats.Bgr24, null, frame, m_Bmp.PixelWidth * 3);
                     }
                     catch (Exception exe)
                     {
@@ -400,7 +404,7 @@ namespace MeldeRel
                         {
                             BitmapImage bi = new BitmapImage();
                             bi.BeginInit();
-                            bi.StreamSource = new MemoryStream(m_PreviewBuf, 0, BufferLen);
+                            bi.StreamSource = new MemoryStream(frame, 0, BufferLen);
                             bi.EndInit();
                             m_Bmp = new WriteableBitmap(bi);
                             img.Source = m_Bmp;

@@ -165,7 +165,9 @@ namespace MeldeRel
                 }
                 else  if(ImagesDisable.Count == 0)
                 {
-                    m_Image.Source = ImagesNormal[State];
+                    // As when enabled, the current image is kept if no normal image exists for State.
+                    if (ImagesNormal.Count > State)
+                        m_Image.Source = ImagesNormal[State];
                 }
                 else
                 {

@@ -178,6 +178,14 @@ namespace MeldeRel
 
             byte[] data = new byte[maxLength];
             Marshal.Copy(pointer, data, 0, maxLength);
+            // The copy is all that is kept, so the reader lets the file go here.
+            buffer.Unlock();
+            COMBase.SafeRelease(buffer);
+            COMBase.SafeRelease(sample);
+            COMBase.SafeRelease(actualType);
+            COMBase.SafeRelease(type);
+            COMBase.SafeRelease(reader);
+            COMBase.SafeRelease(m_pAttributes);
             // Bgr32 matches the four bytes per pixel of the RGB32 subtype, with the fourth byte
             // unused.
             return BitmapSource.Create(width, height, 96, 96, PixelFormats.Bgr32, null, data, width * 4);
@@ -695,6 +703,7 @@ namespace MeldeRel
         }
         private void InitGPS()
         {
+            m_SerialGPS.OnChange -= M_SerialGPS_OnChange;
             m_SerialGPS.OnChange += M_SerialGPS_OnChange;
             // The port name is fixed.
             m_SerialGPS.Open("COM3");
@@ -1102,6 +1111,7 @@ namespace MeldeRel
             if (m_LockScreen == true)
             {
                 ScrrenLockRotate();
+                m_LockScreen = false;
             }
             return true;
         }

@@ -125,7 +125,9 @@ namespace MeldeRel
                 buffer.Unlock();
 
                 // The bitmap belongs to the UI thread, so the write runs on the dispatcher. The
-                // delegate reads the shared m_PreviewBuf when it runs, not a copy taken here.
+                // delegate gets a copy of this frame, as the next one overwrites or replaces
+                // m_PreviewBuf before it runs.
+                var frame = (byte[])m_PreviewBuf.Clone();
                 this.Dispatcher.InvokeAsync(delegate()
                 {
                     try
@@ -134,7 +136,7 @@ namespace MeldeRel
                         // when the lock is not taken within 500 ms.
                         if (m_BmpSize == totallength && m_Bmp.TryLock(new Duration(TimeSpan.FromMilliseconds(500))))
                         {
-                            Marshal.Copy(m_PreviewBuf, 0, m_Bmp.BackBuffer, m_PreviewBuf.Length);
+                            Marshal.Copy(frame, 0, m_Bmp.BackBuffer, frame.Length);
                             // Marks the whole bitmap changed so WPF redraws it.
                             m_Bmp.AddDirtyRect(new Int32Rect(0, 0, m_Bmp.PixelWidth, m_Bmp.PixelHeight));
                             m_Bmp.Unlock();
