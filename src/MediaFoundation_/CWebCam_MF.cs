@@ -920,10 +920,13 @@ namespace MeldeRel.MediaFoundation_
 			if (IsRecording)
 			{
 				// StopRecord(true, false) finalizes the output file and discards unprocessed
-				// samples. The wait then covers RECORD_STOPPED.
+				// samples. The wait then covers RECORD_STOPPED, which a refused stop never sends.
 				hr = m_Engine.StopRecord(true, false);
 
-				WaitForResult();
+				if (Succeeded(hr))
+				{
+					WaitForResult();
+				}
 				IsRecording = false;
 			}
 
