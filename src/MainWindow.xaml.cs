@@ -138,11 +138,11 @@ namespace MeldeRel
         private BitmapSource GetVideoSnapshot(string filename)
         {
 
-            IMFAttributes m_pAttributes = MediaFoundation.MF.CreateAttributes(1);
-            m_pAttributes.SetUINT32(MFAttributesClsid.MF_SOURCE_READER_ENABLE_VIDEO_PROCESSING, 1);
+            IMFAttributes attributes = MediaFoundation.MF.CreateAttributes(1);
+            attributes.SetUINT32(MFAttributesClsid.MF_SOURCE_READER_ENABLE_VIDEO_PROCESSING, 1);
 
             IMFSourceReader reader = null;
-            MediaFoundation.MF.CreateSourceReaderFromURL(filename, m_pAttributes, out reader);
+            MediaFoundation.MF.CreateSourceReaderFromURL(filename, attributes, out reader);
 
 
             IMFMediaType type = MediaFoundation.MF.CreateMediaType();
@@ -185,7 +185,7 @@ namespace MeldeRel
             COMBase.SafeRelease(actualType);
             COMBase.SafeRelease(type);
             COMBase.SafeRelease(reader);
-            COMBase.SafeRelease(m_pAttributes);
+            COMBase.SafeRelease(attributes);
             // Bgr32 matches the four bytes per pixel of the RGB32 subtype, with the fourth byte
             // unused.
             return BitmapSource.Create(width, height, 96, 96, PixelFormats.Bgr32, null, data, width * 4);
@@ -209,8 +209,8 @@ namespace MeldeRel
 
             // The flash is reset to auto at every start.
             ControlLED(new List<Operations> { Operations.Sunplus_Flash_Auto });
-            // Sounds and GPS start off the UI thread. GPSState 3 is the value this window uses for
-            // GPS switched off; the GPS button sets it too.
+            // Sounds and GPS start off the UI thread. GPS switched off shows the Fail state; the
+            // GPS button sets it too.
             Task.Run(() =>
             {
                 var tmp = Application.GetResourceStream(new Uri("pack://application:,,,/Sound/snap.wav", UriKind.Absolute));
@@ -227,7 +227,7 @@ namespace MeldeRel
                     }
                     else
                     {
-                        m_MainUI.GPSState = 3;
+                        m_MainUI.GPSState = (int)CSerialGPS.States.Fail;
                     }
                 }
                 catch (Exception ex)
@@ -239,8 +239,8 @@ namespace MeldeRel
 
             // The device model comes from the BIOS product name. Any name not listed here is
             // treated as PX501.
-            var m_key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS");
-            var biosVer = m_key.GetValue("SystemProductName").ToString();
+            var biosKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS");
+            var biosVer = biosKey.GetValue("SystemProductName").ToString();
             Trace.WriteLine("getBiosVer:" + biosVer);
 
             if (biosVer.Contains("PM-311B"))
@@ -264,8 +264,8 @@ namespace MeldeRel
                 border_tasksnapshot.Background = Brushes.Transparent;
             }
             Trace.WriteLine(string.Format("DeviceMode:{0} {1}", m_MainUI.DeviceMode, biosVer));
-            m_key.Close();
-            m_key.Dispose();
+            biosKey.Close();
+            biosKey.Dispose();
 
 
 
@@ -462,10 +462,10 @@ namespace MeldeRel
                                     int barcodew = 1280;
                                     int barcodeh = 720;
 
-                                    barcodePreview.Width = 1280;
-                                    barcodePreview.Height = 720;
-                                    Canvas.SetLeft(barcodePreview, 241);
-                                    Canvas.SetTop(barcodePreview, 244);
+                                    barcodePreview.Width = barcodew;
+                                    barcodePreview.Height = barcodeh;
+                                    Canvas.SetLeft(barcodePreview, barcodeleft);
+                                    Canvas.SetTop(barcodePreview, barcodetop);
 
                                     windowsformshost_mf.Width = barcodew;
                                     windowsformshost_mf.Height = barcodeh;
@@ -575,16 +575,16 @@ namespace MeldeRel
                                     barcodePreview.Height = 1280;
                                     var left = 186;
                                     var top = 321;
-                                    Canvas.SetLeft(barcodePreview, 186);
-                                    Canvas.SetTop(barcodePreview, 321);
+                                    Canvas.SetLeft(barcodePreview, left);
+                                    Canvas.SetTop(barcodePreview, top);
 
                                     var w = 720;
                                     var h = 1280;
                                     windowsformshost_mf.Width = w;
                                     windowsformshost_mf.Height = h;
 
-                                    Canvas.SetLeft(windowsformshost_mf, 186);
-                                    Canvas.SetTop(windowsformshost_mf, 321);
+                                    Canvas.SetLeft(windowsformshost_mf, left);
+                                    Canvas.SetTop(windowsformshost_mf, top);
 
                                     border_tasksnapshot.Width = 125;
                                     border_tasksnapshot.Height = 165;
@@ -667,14 +667,14 @@ namespace MeldeRel
                 {
                     // The saved name falls back to the first camera found when that camera is no
                     // longer present.
-                    var SelectCamIdx = m_MainUI.Setting.Last_CameraName;
+                    var camera_name = m_MainUI.Setting.Last_CameraName;
 
 
-                    if (name_list.Contains(SelectCamIdx) == false)
+                    if (name_list.Contains(camera_name) == false)
                     {
-                        SelectCamIdx = name_list[0];
+                        camera_name = name_list[0];
                     }
-                    m_MainUI.CameraType = SelectCamIdx.Contains("Front") ? CameraTypes.Front : CameraTypes.Rear;
+                    m_MainUI.CameraType = camera_name.Contains("Front") ? CameraTypes.Front : CameraTypes.Rear;
                     sd.RotateAngle = m_MainUI.Rotate;
                     GetSize(sd);
                     GetBarcodeMode(sd);
@@ -686,7 +686,7 @@ namespace MeldeRel
                         MessageBox.Show(this, "Open camera fail");
                         return;
                     }
-                    GetBarcodeMode1(sd);
+                    ShowBarcodeMode(sd);
                 }
             }
             catch (Exception ex)
@@ -731,7 +731,7 @@ namespace MeldeRel
             {
                 sd.Preview = IntPtr.Zero;
                 barcodePreview.Create(sd.Width_Preview, sd.Height_Preview, BarcodePreview.SampleTypes.YUY2, sd.RotateAngle,
-                    m_MainUI.DeviceMode == DeviceModes.Luna3 ? false : true);
+                    m_MainUI.DeviceMode != DeviceModes.Luna3);
                 sd.PreviewGrabberCB = barcodePreview;
             }
             else
@@ -746,7 +746,7 @@ namespace MeldeRel
         /// Called after the switch succeeds, to show whichever surface GetBarcodeMode chose. Its
         /// condition must stay the same as the one there.
         /// </summary>
-        private async void GetBarcodeMode1(SwitchData sd)
+        private async void ShowBarcodeMode(SwitchData sd)
         {
             sd.IsEnableBarcode = sd.SwitchMode == SwitchModes.Photo && m_MainUI.CameraType == CameraTypes.Rear;
 
@@ -988,8 +988,7 @@ namespace MeldeRel
             // PlaySync blocks the UI thread until the shutter sound ends, so the sound finishes
             // before capture starts.
             m_SoundPlayer_Snap.PlaySync();
-            var SwitchMode_ = m_WebCam_.SwitchData.SwitchMode;
-            if (SwitchMode_ == SwitchModes.Photo)
+            if (m_WebCam_.SwitchData.SwitchMode == SwitchModes.Photo)
             {
                 // Names resolve to the second, so two shots taken in the same second share one
                 // file name.
@@ -1053,10 +1052,10 @@ namespace MeldeRel
         /// later, then the first is released. StopRecord sends the same chord again when recording
         /// start sent it.
         /// </summary>
-        private void ScrrenLockRotate()
+        private void ScreenLockRotate()
         {
-            Trace.WriteLine("ScrrenLockRotate");
-            keybd_event(0x5B, 0, 1, 0); //按下
+            Trace.WriteLine("ScreenLockRotate");
+            keybd_event(0x5B, 0, KEYEVENTF_EXTENDEDKEY, 0); //按下
             keybd_event(0x4F, 0, 0, 0);
             Thread.Sleep(100);
             keybd_event(0x4F, 0, KEYEVENTF_KEYUP, 0);
@@ -1110,7 +1109,7 @@ namespace MeldeRel
             // The chord is sent again only when recording start sent it.
             if (m_LockScreen == true)
             {
-                ScrrenLockRotate();
+                ScreenLockRotate();
                 m_LockScreen = false;
             }
             return true;
@@ -1127,8 +1126,7 @@ namespace MeldeRel
             {
                 Directory.CreateDirectory(m_MainUI.Setting.SavePath);
             }
-            var SwitchMode_ = m_WebCam_.SwitchData.SwitchMode;
-            if (SwitchMode_ == SwitchModes.Record)
+            if (m_WebCam_.SwitchData.SwitchMode == SwitchModes.Record)
             {
                 // PlaySync holds the UI thread until the sound ends, both when starting and when
                 // stopping.
@@ -1148,7 +1146,7 @@ namespace MeldeRel
                     if (data == tagAR_STATE.AR_ENABLED)
                     {
                         m_LockScreen = true;
-                        ScrrenLockRotate();
+                        ScreenLockRotate();
                     }
 
                     // The timer is created once and reused. 300 ms keeps the seconds display
@@ -1234,14 +1232,14 @@ namespace MeldeRel
         }
 
         /// <summary>
-        /// Toggles GPS. Switching off sets GPSState to 3; switching on opens COM3 again.
+        /// Toggles GPS. Switching off sets GPSState to Fail; switching on opens COM3 again.
         /// </summary>
         private void Button_gps_StateClick(object sender, StateClickRoutedEventArgs e)
         {
             if (m_MainUI.Setting.IsEnableGPS == true)
             {
                 m_MainUI.Setting.IsEnableGPS = false;
-                m_MainUI.GPSState = 3;
+                m_MainUI.GPSState = (int)CSerialGPS.States.Fail;
                 m_SerialGPS.Close();
             }
             else
@@ -1304,24 +1302,24 @@ namespace MeldeRel
                     {
                         m_MainUI.BarcodeUI.Scheme = url.Scheme;
                         m_MainUI.BarcodeUI.BarcodeOp = BarcodeOps.Mail;
-                        var data1 = new StringBuilder();
+                        var mailLines = new StringBuilder();
                         switch (url.Scheme)
                         {
                             case "mailto":
                                 foreach (var item in data.Replace("mailto:", "").Split(new string[] { "?", "&" }, StringSplitOptions.RemoveEmptyEntries))
                                 {
-                                    data1.AppendLine(item);
+                                    mailLines.AppendLine(item);
                                 }
                                 break;
                             default:
                                 foreach (var item in url.LocalPath.Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries))
                                 {
-                                    data1.AppendLine(item);
+                                    mailLines.AppendLine(item);
                                 }
                                 break;
                         }
 
-                        m_MainUI.BarcodeUI.DisplayData = data1.ToString();
+                        m_MainUI.BarcodeUI.DisplayData = mailLines.ToString();
                     }
                     else if (url.Scheme == "http" || url.Scheme == "https")
                     {
