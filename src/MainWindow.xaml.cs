@@ -737,7 +737,7 @@ namespace MeldeRel
             else
             {
                 sd.PreviewGrabberCB = null;
-                sd.Preview = picture_mf.WebBrowser.Handle;
+                sd.Preview = picture_mf.Child.Handle;
             }
 
 

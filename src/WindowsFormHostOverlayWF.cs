@@ -42,7 +42,7 @@ namespace MeldeRel
         /// <summary>
         /// The control whose handle the preview renders into; ReBuildChild replaces it.
         /// </summary>
-        public System.Windows.Forms.Control WebBrowser { get; private set; }
+        public System.Windows.Forms.Control Child { get; private set; }
 
         public void Visible(bool visible)
         {
@@ -55,17 +55,17 @@ namespace MeldeRel
         /// </summary>
         public void ReBuildChild()
         {
-            if (WebBrowser != null)
+            if (Child != null)
             {
-                m_Form.Controls.Remove(WebBrowser);
-                WebBrowser.Dispose();
+                m_Form.Controls.Remove(Child);
+                Child.Dispose();
             }
-            WebBrowser = new System.Windows.Forms.Panel
+            Child = new System.Windows.Forms.Panel
             {
                 Dock = System.Windows.Forms.DockStyle.Fill,
                 BackColor = System.Drawing.Color.Black
             };
-            m_Form.Controls.Add(WebBrowser);
+            m_Form.Controls.Add(Child);
             m_Element.UpdateLayout();
             Fit();
         }
