@@ -120,7 +120,7 @@ namespace MeldeRel
         /// </summary>
         public override void OnApplyTemplate()
         {
-            m_Image = m_Image = GetTemplateChild("img") as System.Windows.Controls.Image;
+            m_Image = GetTemplateChild("img") as System.Windows.Controls.Image;
 
             base.OnApplyTemplate();
             this.IsEnabledChanged += ImagesButton_IsEnabledChanged;

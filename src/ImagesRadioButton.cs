@@ -77,7 +77,7 @@ namespace MeldeRel
 
         public override void OnApplyTemplate()
         {
-            m_Image = this.m_Image = this.GetTemplateChild("img") as Image;
+            this.m_Image = this.GetTemplateChild("img") as Image;
 
             // Runs once the template part is found, so the starting checked state is shown before
             // any Checked or Unchecked event.
@@ -90,13 +90,13 @@ namespace MeldeRel
         {
             // IsChecked is a nullable bool; an indeterminate null counts as unchecked and uses
             // index 0.
-            int tmp = this.IsChecked == true ? 1 : 0;
+            int index = this.IsChecked == true ? 1 : 0;
 
             // With no "img" part or too few images the source is left as it was; with one image,
             // checking the button keeps the unchecked picture.
-            if (ImagesNormal != null && this.m_Image != null && ImagesNormal.Count > tmp)
+            if (ImagesNormal != null && this.m_Image != null && ImagesNormal.Count > index)
             {
-                this.m_Image.Source = ImagesNormal[tmp];
+                this.m_Image.Source = ImagesNormal[index];
             }
         }
 
