@@ -192,7 +192,7 @@ namespace MeldeRel
 
             return ret;
         }
-        public bool IsRecoding
+        public bool IsRecording
         {
             get
             {
