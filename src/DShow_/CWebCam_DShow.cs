@@ -36,7 +36,7 @@ namespace MeldeRel.DShow_
         private IAMVideoControl m_VidControl = null;
         private int videoStride;
         private ISampleGrabber m_SampGrabber = null;
-        private Guid m_SampleGrabeType = MediaSubType.MJPG;
+        private Guid m_SampleGrabberType = MediaSubType.MJPG;
         private IBaseFilter m_RotateFilter = null;
         private int m_SnapshotWidth = 0;
         private int m_SnapshotHeight = 0;
@@ -298,8 +298,8 @@ namespace MeldeRel.DShow_
                 }
 
                 // The rotate filter is added before RenderStream so the graph builder can route
-                // the stream through it; RotateAngle is compared with 0, the value of Angle0.
-                if (SwitchData.RotateAngle != 0 || SwitchData.IsMirror)
+                // the stream through it.
+                if (SwitchData.RotateAngle != ScreenOrientation.Angle0 || SwitchData.IsMirror)
                 {
                     m_RotateFilter = CreateRotateFilter();
                     DsError.ThrowExceptionForHR(m_graphBuilder.AddFilter(m_RotateFilter, "Rotate Filter"));
@@ -517,7 +517,7 @@ namespace MeldeRel.DShow_
 
 
                 //设置视频旋转滤镜
-                if (SwitchData.RotateAngle != 0 || SwitchData.IsMirror)
+                if (SwitchData.RotateAngle != ScreenOrientation.Angle0 || SwitchData.IsMirror)
                 {
                     m_RotateFilter = CreateRotateFilter();
                     DsError.ThrowExceptionForHR(m_graphBuilder.AddFilter(m_RotateFilter, "Rotate Filter"));
@@ -675,7 +675,7 @@ namespace MeldeRel.DShow_
 
 
                 //设置视频旋转滤镜
-                if (SwitchData.RotateAngle != 0 || SwitchData.IsMirror)
+                if (SwitchData.RotateAngle != ScreenOrientation.Angle0 || SwitchData.IsMirror)
                 {
 
                     m_RotateFilter = CreateRotateFilter();
@@ -901,7 +901,7 @@ namespace MeldeRel.DShow_
             }
 
             // Grab the size info
-            m_SampleGrabeType = media.subType;
+            m_SampleGrabberType = media.subType;
             VideoInfoHeader videoInfoHeader = (VideoInfoHeader)Marshal.PtrToStructure(media.formatPtr, typeof(VideoInfoHeader));
             m_SnapshotWidth = videoInfoHeader.BmiHeader.Width;
             m_SnapshotHeight = videoInfoHeader.BmiHeader.Height;
@@ -925,9 +925,9 @@ namespace MeldeRel.DShow_
                 throw new NotSupportedException("Unknown Grabber Media Format");
             }
 
-            WaveFormatEx videoInfoHeader = (WaveFormatEx)Marshal.PtrToStructure(media.formatPtr, typeof(WaveFormatEx));
+            WaveFormatEx waveFormat = (WaveFormatEx)Marshal.PtrToStructure(media.formatPtr, typeof(WaveFormatEx));
 
-            Trace.WriteLine(string.Format("wBitsPerSample:{0} nSamplesPerSec:{1} nChannels:{2} nBlockAlign:{3} nAvgBytesPerSec:{4}", videoInfoHeader.wBitsPerSample, videoInfoHeader.nSamplesPerSec, videoInfoHeader.nChannels, videoInfoHeader.nBlockAlign, videoInfoHeader.nAvgBytesPerSec));
+            Trace.WriteLine(string.Format("wBitsPerSample:{0} nSamplesPerSec:{1} nChannels:{2} nBlockAlign:{3} nAvgBytesPerSec:{4}", waveFormat.wBitsPerSample, waveFormat.nSamplesPerSec, waveFormat.nChannels, waveFormat.nBlockAlign, waveFormat.nAvgBytesPerSec));
             DsUtils.FreeAMMediaType(media);
             media = null;
         }
@@ -1052,9 +1052,9 @@ namespace MeldeRel.DShow_
                         try
                         {
 
-                            // m_SampleGrabeType comes from SaveSizeInfo. It is MJPG for the
+                            // m_SampleGrabberType comes from SaveSizeInfo. It is MJPG for the
                             // snapshot grabber in barcode mode and RGB24 in plain preview.
-                            if (m_SampleGrabeType == MediaSubType.MJPG)
+                            if (m_SampleGrabberType == MediaSubType.MJPG)
                             {
                                 Trace.WriteLine("BufferCB MJPG");
                                 // The MJPG frame is decoded and re-encoded at quality 90, not
@@ -1079,7 +1079,7 @@ namespace MeldeRel.DShow_
                                     }
                                 }
                             }
-                            else if (m_SampleGrabeType == MediaSubType.RGB24)
+                            else if (m_SampleGrabberType == MediaSubType.RGB24)
                             {
                                 Trace.WriteLine("BufferCB RGB24");
                                 int nWidth = m_SnapshotWidth;
