@@ -140,7 +140,7 @@ namespace MeldeRel.MediaFoundation_
 		/// </summary>
 		public enum MF_CAPTURE_ENGINE_PREFERRED_SOURCE_STREAMs
 		{
-			For_VIDEO_PREVIEW = -6,
+			FOR_VIDEO_PREVIEW = -6,
 			FOR_VIDEO_RECORD = -7,
 			FOR_PHOTO = -8,
 			FOR_AUDIO = -9,
@@ -303,7 +303,7 @@ namespace MeldeRel.MediaFoundation_
 			// Otherwise the NV12 type that exactly matches SwitchData.Width x Height is selected.
 			if (SwitchData.IsPreviewSyncPhoto)
 			{
-				var ac = pSource.GetCurrentDeviceMediaType((int)MF_CAPTURE_ENGINE_PREFERRED_SOURCE_STREAMs.FOR_PHOTO, out pMediaType);
+				pSource.GetCurrentDeviceMediaType((int)MF_CAPTURE_ENGINE_PREFERRED_SOURCE_STREAMs.FOR_PHOTO, out pMediaType);
 			}
 			else
 			{
@@ -424,8 +424,8 @@ namespace MeldeRel.MediaFoundation_
 			}
 
 			// The subtype is fixed here. Only the frame size is taken from the source type.
-			Guid photo_tye = new Guid("19e4a5aa-5662-4fc5-a0c0-1758028e1057");
-			hr = ppPhotoMediaType.SetGUID(MFAttributesClsid.MF_MT_SUBTYPE, photo_tye);
+			Guid photo_type = new Guid("19e4a5aa-5662-4fc5-a0c0-1758028e1057");
+			hr = ppPhotoMediaType.SetGUID(MFAttributesClsid.MF_MT_SUBTYPE, photo_type);
 
 			if (Failed(hr))
 			{
@@ -476,8 +476,8 @@ namespace MeldeRel.MediaFoundation_
 
 			// If no camera has this name, the engine is not rebuilt. StartPreview then runs on the
 			// existing engine, or returns MF_E_NOT_INITIALIZED when there is none.
-			var va = m_WebCams.Where(x => x.Name == SwitchData.CameraName).FirstOrDefault();
-			if (va != null) InitializeCaptureManager(va.Activator);
+			var device = m_WebCams.Where(x => x.Name == SwitchData.CameraName).FirstOrDefault();
+			if (device != null) InitializeCaptureManager(device.Activator);
             var hr = StartPreview();
 
 			Trace.WriteLine(string.Format("error:{0}", m_Error_Guid));
@@ -509,7 +509,7 @@ namespace MeldeRel.MediaFoundation_
 
 				MFExtern.MFGetAttributeRatio(pType, MFAttributesClsid.MF_MT_FRAME_RATE, out fr1, out fr2);
 				// Frame rate is a ratio, so 30000/1001 gives about 29.97 fps.
-				double fps1 = (double)fr1 / fr2;
+				double fps = (double)fr1 / fr2;
 
 
 				medias.Add(new mediatypedata());
@@ -517,14 +517,14 @@ namespace MeldeRel.MediaFoundation_
 				medias.Last().height = h;
 				medias.Last().index = index;
 				medias.Last().subtype = subType;
-				medias.Last().fps = fps1;
+				medias.Last().fps = fps;
 
 				COMBase.SafeRelease(pType);
 
 				index++;
 			}
 
-			return 0;
+			return HResult.S_OK;
 		}
 
 		public HResult StartPreview()
@@ -578,7 +578,7 @@ namespace MeldeRel.MediaFoundation_
 					goto done; 
 				};
 
-				GetMediaType(pSource, 0, 0, (int)MF_CAPTURE_ENGINE_PREFERRED_SOURCE_STREAMs.For_VIDEO_PREVIEW, out List<mediatypedata> medias);
+				GetMediaType(pSource, 0, 0, (int)MF_CAPTURE_ENGINE_PREFERRED_SOURCE_STREAMs.FOR_VIDEO_PREVIEW, out List<mediatypedata> medias);
 
                 switch (SwitchData.SwitchMode)
                 {
@@ -600,20 +600,20 @@ namespace MeldeRel.MediaFoundation_
 							hr = HResult.MF_E_INVALIDMEDIATYPE;
 							goto done;
 						}
-						hr = pSource.GetAvailableDeviceMediaType((int)MF_CAPTURE_ENGINE_PREFERRED_SOURCE_STREAMs.For_VIDEO_PREVIEW, (datastream.First().index), out pMediaType);
+						hr = pSource.GetAvailableDeviceMediaType((int)MF_CAPTURE_ENGINE_PREFERRED_SOURCE_STREAMs.FOR_VIDEO_PREVIEW, datastream.First().index, out pMediaType);
 						break;
 					case SwitchModes.Record:
-						var data5 = medias.Where(x => x.subtype == MFMediaType.NV12 && x.width == SwitchData.Width && x.height == SwitchData.Height).OrderByDescending(x => x.fps);
-						if (data5.Any() == false)
+						var recordstream = medias.Where(x => x.subtype == MFMediaType.NV12 && x.width == SwitchData.Width && x.height == SwitchData.Height).OrderByDescending(x => x.fps);
+						if (recordstream.Any() == false)
 						{
 							hr = HResult.MF_E_INVALIDMEDIATYPE;
 							goto done;
 						}
-						hr = pSource.GetAvailableDeviceMediaType((int)MF_CAPTURE_ENGINE_PREFERRED_SOURCE_STREAMs.For_VIDEO_PREVIEW, data5.First().index, out pMediaType);
+						hr = pSource.GetAvailableDeviceMediaType((int)MF_CAPTURE_ENGINE_PREFERRED_SOURCE_STREAMs.FOR_VIDEO_PREVIEW, recordstream.First().index, out pMediaType);
 						break;
 				}
 
-	            hr = pSource.SetCurrentDeviceMediaType((int)MF_CAPTURE_ENGINE_PREFERRED_SOURCE_STREAMs.For_VIDEO_PREVIEW, pMediaType);
+	            hr = pSource.SetCurrentDeviceMediaType((int)MF_CAPTURE_ENGINE_PREFERRED_SOURCE_STREAMs.FOR_VIDEO_PREVIEW, pMediaType);
 
 				if (Failed(hr))
 				{
@@ -621,7 +621,7 @@ namespace MeldeRel.MediaFoundation_
 					goto done; 
 				}
 
-				hr = pSource.RemoveAllEffects((int)MF_CAPTURE_ENGINE_PREFERRED_SOURCE_STREAMs.For_VIDEO_PREVIEW);
+				hr = pSource.RemoveAllEffects((int)MF_CAPTURE_ENGINE_PREFERRED_SOURCE_STREAMs.FOR_VIDEO_PREVIEW);
 				if (Failed(hr))
 				{
 					Trace.WriteLine(string.Format("RemoveAllEffects  {0}", hr));
@@ -641,16 +641,16 @@ namespace MeldeRel.MediaFoundation_
 				if (SwitchData.IsMirror)
 				{
 					m_Videoprocess = new VideoProcessorMFT();
-					IMFVideoProcessorControl xx = m_Videoprocess as IMFVideoProcessorControl;
-					hr = xx.SetMirror(MF_VIDEO_PROCESSOR_MIRROR.MIRROR_HORIZONTAL);
+					IMFVideoProcessorControl processorControl = m_Videoprocess as IMFVideoProcessorControl;
+					hr = processorControl.SetMirror(MF_VIDEO_PROCESSOR_MIRROR.MIRROR_HORIZONTAL);
 					if (Failed(hr))
 					{
 						Trace.WriteLine(string.Format("SetMirror  {0}", hr));
 						goto done; 
 					}
 
-					IMFTransform yy = m_Videoprocess as IMFTransform;
-					hr = yy.SetInputType(0, pMediaType, 0);
+					IMFTransform transform = m_Videoprocess as IMFTransform;
+					hr = transform.SetInputType(0, pMediaType, 0);
 					if (Failed(hr))
 					{
 						Trace.WriteLine(string.Format("SetInputType  {0}", hr));
@@ -668,14 +668,14 @@ namespace MeldeRel.MediaFoundation_
                         MFExtern.MFSetAttributeSize(pMediaType, MFAttributesClsid.MF_MT_FRAME_SIZE, input_h, input_w);
 					}
 
-					hr = yy.SetOutputType(0, pMediaType, 0);
+					hr = transform.SetOutputType(0, pMediaType, 0);
 					if (Failed(hr))
 					{
 						Trace.WriteLine(string.Format("SetOutputType  {0}", hr));
 						goto done; 
 					}
 
-					hr = pSource.AddEffect((int)MF_CAPTURE_ENGINE_PREFERRED_SOURCE_STREAMs.For_VIDEO_PREVIEW, xx);
+					hr = pSource.AddEffect((int)MF_CAPTURE_ENGINE_PREFERRED_SOURCE_STREAMs.FOR_VIDEO_PREVIEW, processorControl);
 					if (Failed(hr))
 					{
 						Trace.WriteLine(string.Format("AddEffect {0}", hr));
@@ -717,7 +717,7 @@ namespace MeldeRel.MediaFoundation_
 					goto done; 
 				}
 
-				hr = m_Preview.AddStream((int)MF_CAPTURE_ENGINE_PREFERRED_SOURCE_STREAMs.For_VIDEO_PREVIEW, pMediaType2, null, out int dwSinkStreamIndex);
+				hr = m_Preview.AddStream((int)MF_CAPTURE_ENGINE_PREFERRED_SOURCE_STREAMs.FOR_VIDEO_PREVIEW, pMediaType2, null, out int dwSinkStreamIndex);
 
 				if (Failed(hr))
 				{
@@ -808,8 +808,8 @@ namespace MeldeRel.MediaFoundation_
 				return HResult.MF_E_INVALIDREQUEST;
 			}
 
-			Guid encoding_photo_vidfile_type = Guid.Empty;
-			Guid encoding_photo_audfile_type = Guid.Empty;
+			Guid encoding_vidfile_type = Guid.Empty;
+			Guid encoding_audfile_type = Guid.Empty;
 
 			FileInfo fi = new FileInfo(pszDestinationFile);
 
@@ -818,16 +818,16 @@ namespace MeldeRel.MediaFoundation_
 			switch (fi.Extension)
 			{
 				case ".mp4":
-					encoding_photo_vidfile_type = MFMediaType.H264;
-					encoding_photo_audfile_type = MFMediaType.AAC;
+					encoding_vidfile_type = MFMediaType.H264;
+					encoding_audfile_type = MFMediaType.AAC;
 					break;
 				case ".wmv":
-					encoding_photo_vidfile_type = MFMediaType.WMV3;
-					encoding_photo_audfile_type = MFMediaType.WMAudioV9;
+					encoding_vidfile_type = MFMediaType.WMV3;
+					encoding_audfile_type = MFMediaType.WMAudioV9;
 					break;
 				case ".wma":
-					encoding_photo_vidfile_type = Guid.Empty;
-					encoding_photo_audfile_type = MFMediaType.WMAudioV9;
+					encoding_vidfile_type = Guid.Empty;
+					encoding_audfile_type = MFMediaType.WMAudioV9;
 					break;
 				default:
 					return HResult.MF_E_INVALIDMEDIATYPE;
@@ -867,9 +867,9 @@ namespace MeldeRel.MediaFoundation_
 				goto done;
 			}
 
-			if (encoding_photo_vidfile_type != (System.Guid.Empty))
+			if (encoding_vidfile_type != Guid.Empty)
 			{
-				hr = ConfigureVideoEncoding(pSource, pRecord, encoding_photo_vidfile_type);
+				hr = ConfigureVideoEncoding(pSource, pRecord, encoding_vidfile_type);
 
 				if (Failed(hr))
 				{
@@ -877,9 +877,9 @@ namespace MeldeRel.MediaFoundation_
 				}
 			}
 
-			if (encoding_photo_audfile_type != (System.Guid.Empty))
+			if (encoding_audfile_type != Guid.Empty)
 			{
-				hr = ConfigureAudioEncoding(pSource, pRecord, encoding_photo_audfile_type);
+				hr = ConfigureAudioEncoding(pSource, pRecord, encoding_audfile_type);
 
 				if (Failed(hr))
 				{
@@ -976,7 +976,7 @@ namespace MeldeRel.MediaFoundation_
 				{
 					goto done;
 				}
-				hr = pMediaType2.SetUINT32(MFAttributesClsid.MF_MT_AVG_BITRATE, (int)info);
+				hr = pMediaType2.SetUINT32(MFAttributesClsid.MF_MT_AVG_BITRATE, info);
 			}
 
 			if (Failed(hr))
@@ -1046,7 +1046,7 @@ namespace MeldeRel.MediaFoundation_
 				if (Succeeded(hr))
 				{
 					// This is a very simplistic calculation for the bit rate.
-					f = (float)uiWidth / 3f * (float)uiHeight * (float)uiFrameRateNum / (float)uiFrameRateDenom;
+					f = uiWidth / 3f * uiHeight * uiFrameRateNum / uiFrameRateDenom;
 					uiAvgBitrate = (int)f;
 					uiEncodingBitrate = uiAvgBitrate;
 				}
@@ -1098,9 +1098,9 @@ namespace MeldeRel.MediaFoundation_
 			// This single failure code from AddStream is turned into success, so a camera without
 			// an audio stream still records video. Any other failure is returned and stops
 			// StartRecord.
-			if ((int)hr == -1072875853)
+			if (hr == HResult.MF_E_INVALIDSTREAMNUMBER)
 			{
-				hr = 0; //Does not have audio stream
+				hr = HResult.S_OK; //Does not have audio stream
 			}
 			done:
 			COMBase.SafeRelease(pAvailableTypes);
@@ -1254,14 +1254,15 @@ namespace MeldeRel.MediaFoundation_
 				Trace.WriteLine($"min:{min} max:{max} step:{steppingDelta} default1:{def} :flag{capsFlag}");
 				// Manual white balance splits the device range into thirds and steps up by
 				// (int)data thirds from min, then rounds down to a multiple of the stepping delta.
-				// Example: min 2800, max 6500, step 100, (int)data 2: sub = 1233, data1 = 5266,
-				// stored as 5200. Integer division throws if the device reports a step of 0.
-				var sub = (max - min) / 3;
-				var data1 = min + sub * (int)data;
-				data1 = data1 / steppingDelta;
-				data1 = data1 * steppingDelta;
-				Trace.WriteLine($"SetWhiteBalance {data1} manual");
-				m_AMVideoProcAmp.Set(VideoProcAmpProperty.WhiteBalance, data1, VideoProcAmpFlags.Manual);
+				// Example: min 2800, max 6500, step 100, (int)data 2: separate = 1233,
+				// whiteValue = 5266, stored as 5200. Integer division throws if the device reports a
+				// step of 0.
+				var separate = (max - min) / 3;
+				var whiteValue = min + separate * (int)data;
+				whiteValue = whiteValue / steppingDelta;
+				whiteValue = whiteValue * steppingDelta;
+				Trace.WriteLine($"SetWhiteBalance {whiteValue} manual");
+				m_AMVideoProcAmp.Set(VideoProcAmpProperty.WhiteBalance, whiteValue, VideoProcAmpFlags.Manual);
 			}
 			// All three references are released on every call, so nothing from here outlives the
 			// method.
