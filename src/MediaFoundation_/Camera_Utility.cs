@@ -283,7 +283,7 @@ namespace MeldeRel
             private MeldeRel.Setting.CSetting m_Setting;
             private System.Windows.Media.Imaging.BitmapSource m_TakeSnapshot;
             private System.Windows.Forms.ScreenOrientation m_Rotate;
-            private int m_ReocrdTorch;
+            private int m_RecordTorch;
             private int m_PhotoFlash;
             private bool m_IsRecording;
             public MeldeRel.UIData.DeviceModes DeviceMode
@@ -408,11 +408,11 @@ namespace MeldeRel
             {
                 get
                 {
-                    return m_ReocrdTorch;
+                    return m_RecordTorch;
                 }
                 set
                 {
-                    m_ReocrdTorch = value;
+                    m_RecordTorch = value;
                     Update("LEDTorch");
                 }
             }
@@ -736,8 +736,8 @@ namespace MeldeRel
                 int index;
                 while ((index = value.IndexOf("\r\n")) >= 0)
                 {
-                    string value2 = value.Substring(0, index);
-                    m_Recv.Append(value2);
+                    string sentenceEnd = value.Substring(0, index);
+                    m_Recv.Append(sentenceEnd);
                     var data = m_Recv.ToString();
                     // Only GGA sentences with a GP or GN talker ID are parsed. Every other
                     // sentence is dropped once its CRLF arrives.
@@ -759,36 +759,36 @@ namespace MeldeRel
                                 // OnChange is not raised, and the values from the last fix stay in
                                 // Data.
                                 Data.State = States.Normal;
-                                int saInt = 0;
+                                int latDegrees = 0;
                                 // Latitude "2503.1234" gives X1 = 25 degrees, X2 = 3 minutes and
                                 // X3 = (int)(0.1234 * 60) = 7 seconds. Fractional seconds are
                                 // truncated.
-                                if (int.TryParse(sl[2].Substring(0, 2), out saInt))
+                                if (int.TryParse(sl[2].Substring(0, 2), out latDegrees))
                                 {
-                                    Data.X1 = saInt;
+                                    Data.X1 = latDegrees;
                                 }
                                 sl[2] = sl[2].Remove(0, 2);
-                                double dStr;
-                                if (double.TryParse(sl[2], out dStr))
+                                double latMinutes;
+                                if (double.TryParse(sl[2], out latMinutes))
                                 {
-                                    Data.X2 = (int)dStr;
-                                    var dd = dStr - Data.X2;
+                                    Data.X2 = (int)latMinutes;
+                                    var dd = latMinutes - Data.X2;
                                     Data.X3 = (int)(dd * 60);
                                 }
                                 Data.DN = sl[3];
-                                int saInt2 = 0;
+                                int lonDegrees = 0;
                                 // Longitude has three degree digits, so "12130.5000" gives Y1 =
                                 // 121, Y2 = 30 and Y3 = 30.
-                                if (int.TryParse(sl[4].Substring(0, 3), out saInt2))
+                                if (int.TryParse(sl[4].Substring(0, 3), out lonDegrees))
                                 {
-                                    Data.Y1 = saInt2;
+                                    Data.Y1 = lonDegrees;
                                 }
                                 sl[4] = sl[4].Remove(0, 3);
-                                double dStr2;
-                                if (double.TryParse(sl[4], out dStr2))
+                                double lonMinutes;
+                                if (double.TryParse(sl[4], out lonMinutes))
                                 {
-                                    Data.Y2 = (int)dStr2;
-                                    var dd = dStr2 - Data.Y2;
+                                    Data.Y2 = (int)lonMinutes;
+                                    var dd = lonMinutes - Data.Y2;
                                     Data.Y3 = (int)(dd * 60);
                                 }
                                 Data.DE = sl[5];
